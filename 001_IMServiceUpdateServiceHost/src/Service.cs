@@ -1,0 +1,22 @@
+using System.ServiceProcess;
+
+namespace IM.Service.UpdateServiceHost
+{
+	static class Service
+	{
+		/// <summary>
+		/// The main entry point for the application.
+		/// </summary>
+		static void Main()
+		{
+			var proto = new UpdateServiceHost();
+			ServiceBase[] ServicesToRun;
+			ServicesToRun = new ServiceBase[] 
+			{ 
+				proto
+			};
+			// Blocks until the service control manager stops the hosted service.
+			ServiceBase.Run(ServicesToRun);
+		}
+	}
+}

@@ -1,0 +1,11 @@
+using System.Web;
+
+namespace IMUpdate.UpdateClient.Models
+{
+    public enum UploadStatus
+    {
+        NotStarted,
+        Success,
+        Failed
+    }
+}

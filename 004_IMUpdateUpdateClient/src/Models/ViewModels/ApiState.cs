@@ -1,0 +1,10 @@
+namespace IMUpdate.UpdateClient.Models.ViewModels
+{
+    public enum ApiState
+    {
+        None,
+        Loading,
+        OK,
+        Error
+    }
+}
