@@ -5,14 +5,11 @@ using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.ServiceModel.Web;
 using VALRITO.Libraries.Api;
-using VALRITO.Libraries.Common.Extensions;
 using VALRITO.Libraries.Service.Core;
 using VALRITO.Libraries.Service.Contracts;
 using IM.Libraries.Contracts;
-using IM.Libraries.Contracts.Helpers;
 using IM.Libraries.Contracts.Formatters;
 using IM.Libraries.Contracts.ServiceContracts;
-using VALRITO.Models.Generic.Diagnostics;
 using VALRITO.Models.Update;
 using Microsoft.ServiceBus;
 using Microsoft.Web.Administration;
@@ -31,7 +28,7 @@ namespace IM.Service.UpdateService
             try
             {
                 // Create API Connection
-                _apiConnection = new ApiConnection("URI=test;X-ApiKey=<API_KEY>");
+                _apiConnection = new ApiConnection("URI=test;X-ApiKey=00000000-0000-0000-0000-000000000000");
 
                 // Log version
                 Log(string.Format("IM Update Service version : {0}", _version));

@@ -13,14 +13,9 @@ using System.Threading;
 using Microsoft.Web.Administration;
 
 using VALRITO.Libraries.Api;
-using VALRITO.Libraries.Api.Exceptions;
 using VALRITO.Libraries.Api.Extentions;
 using VALRITO.Libraries.Common;
-using VALRITO.Libraries.Common.Extentions.System;
-using VALRITO.Libraries.Common.System;
 using VALRITO.Libraries.Common.Windows.Security;
-using VALRITO.Libraries.Common.Serialization;
-using VALRITO.Libraries.EndpointServiceExt;
 using VALRITO.Libraries.Service.Contracts;
 using VALRITO.Libraries.Service.Loggers;
 using VALRITO.Models.Generic.Api;
@@ -29,7 +24,6 @@ using VALRITO.Models.Generic.Artifacts;
 using VALRITO.Models.Generic.File;
 
 using IM.Libraries.Contracts.ServiceContracts;
-using IM.Libraries.Model.Repers;
 using IM.Libraries.ServiceApi;
 using IM.Libraries.ServiceApi.Models;
 using IM.Libraries.Sql.DacPackageDeployer;
@@ -37,6 +31,7 @@ using IM.Libraries.Utils;
 using IM.Service.UpdateService;
 using IM.Service.UpdateService.Contracts;
 using IM.Service.UpdateService.Helpers;
+using CYNOVIK.Service.UpdateService.Helpers;
 
 using Newtonsoft.Json;
 using VALRITO.Models.Update;
@@ -44,9 +39,9 @@ using VALRITO.Models.Update.Base;
 using VALRITO.Models.Update.Types;
 using VALRITO.Models.Update.Upload;
 using Account = VALRITO.Models.Update.Account;
+using Environment = System.Environment;
 using System.Security.Principal;
 using VALRITO.Models.Update.IM.Config;
-using IM.Libraries.Service.Contracts;
 
 namespace IM.Service.UpdateService
 {
@@ -2922,7 +2917,7 @@ namespace IM.Service.UpdateService
 
                 if (application.WebConfig.Identity != null)
                 {
-                    if (application.WebConfig.Identity.Action == VALRITO.Models.Update.AppSettings.SettingsAction.ADD)
+                    if (application.WebConfig.Identity.Action == VALRITO.Models.Update.AppSettings.SettingsAction.CreateOrUpdate)
                     {
                         string user = null;
                         string password = null;
@@ -2955,7 +2950,7 @@ namespace IM.Service.UpdateService
                             (string)password,
                             application.Server);
                     }
-                    else if (application.WebConfig.Identity.Action == VALRITO.Models.Update.AppSettings.SettingsAction.ADD_RAW)
+                    else if (application.WebConfig.Identity.Action == VALRITO.Models.Update.AppSettings.SettingsAction.CreateOrUpdateRaw)
                 {
                         AppConfigHelper.SetIdentity(Path.Combine(installPath, application.Folder, application.WebConfig.Filename), application.WebConfig.Identity);
                     }

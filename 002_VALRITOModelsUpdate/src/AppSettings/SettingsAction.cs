@@ -10,6 +10,10 @@ namespace VALRITO.Models.Update.AppSettings
         /// </summary>
         None,
         CreateOrUpdate,
-        Remove
+        Remove,
+        /// <summary>
+        /// As CreateOrUpdate, but the identity is written straight into the config file instead of through IIS.
+        /// </summary>
+        CreateOrUpdateRaw
     }
 }

@@ -9,7 +9,6 @@ namespace IM.Service.UpdateService.Helpers
     using System.Security;
     using System.Security.Principal;
     using System.Threading;
-    using VALRITO.Libraries.Api.Structures.Response;
     using VALRITO.Libraries.Common.Generic;
     using VALRITO.Libraries.Common.Windows.Security;
     using VALRITO.Libraries.Service.Loggers;
@@ -18,11 +17,11 @@ namespace IM.Service.UpdateService.Helpers
     using VALRITO.Models.Update;
     using VALRITO.Models.Update.Types;
     using IM.Libraries.Model.Config;
-    using IM.Libraries.Model.Config.SystemParameters;
     using IM.Libraries.Sql.DacPackageDeployer;
     using IM.Libraries.Utils;
     using VALRITO.Libraries.Service.Contracts;
     using VALRITO.Models.Update.Base;
+    using Environment = System.Environment;
 
     public static class DatabaseHelper
     {
@@ -514,7 +513,7 @@ SELECT DirExist FROM @fileTable", connection))
                 // Unlike the other helpers, this uses NewCredentials logon. The given account is
                 // used for outbound network access while local identity is kept, as the debug line
                 // shows.
-                using (Impersonation.WithAccountv2(database.Account.Name, database.Account.Password, Impersonation.LogonTypes.NewCredentials))
+                using (Impersonation.WithAccountv2(database.Account.Name, database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                 {
                     l4nl.LogDebug("Running impersonation user: " + System.Security.Principal.WindowsIdentity.GetCurrent().Name, null);
                     return IMDatabase.GetVersionOfDeployedDacPac(database.GetConnectionString(), database.Server, database.Name);

@@ -88,11 +88,11 @@ namespace IM.Service.UpdateService.Helpers
                 DirectoryInfo dir = new DirectoryInfo(inputPath);
                 zipToPack.AddDirectory(dir.FullName, "");
 
-                // A backslash is appended because the save path is built by plain concatenation;
+                // A directory separator is appended because the save path is built by plain concatenation;
                 // an empty outputPath would throw here because Last() has no element.
-                if (outputPath.Last() != '\\')
+                if (outputPath.Last() != Path.DirectorySeparatorChar)
                 {
-                    outputPath = String.Format("{0}\\", outputPath);
+                    outputPath = String.Format("{0}{1}", outputPath, Path.DirectorySeparatorChar);
                 }
 
                 if (!Directory.Exists(outputPath))

@@ -3,7 +3,6 @@ namespace IM.Service.UpdateService.Helpers
     using VALRITO.Models.Update.Types;
     using IM.Libraries.Utils;
     using System.Xml.XPath;
-    using VALRITO.Libraries.Common.Diagnostics;
     using VALRITO.Models.Update;
 
     /// <summary>

@@ -255,9 +255,7 @@ FROM [LogAgentSources] LAS LEFT JOIN [BizTalkLogAgents] BLA ON BLA.[LogAgentSour
                 command.CommandText = LogAgentSourcesHelper.logAgentSourceMerge;
                 // -1 stands for "new" in the merge.
                 command.Parameters.Add("@logAgentSourceId", SqlDbType.Int).Value = logAgentSource.LogAgentSourceId != null ? (int)logAgentSource.LogAgentSourceId : -1;
-                // Declared as Int although the value is read back with GetInt64; a value outside
-                // the int range fails here.
-                command.Parameters.Add("@logAgentValueId", SqlDbType.Int).Value = logAgentSource.LogAgentValueId;
+                command.Parameters.Add("@logAgentValueId", SqlDbType.BigInt).Value = logAgentSource.LogAgentValueId;
                 command.Parameters.Add("@name", SqlDbType.VarChar).Value = logAgentSource.Name;
                 command.Parameters.Add("@description", SqlDbType.VarChar).Value = logAgentSource.Description ?? "";
 

@@ -1,7 +1,5 @@
 namespace IM.Service.UpdateService.Helpers
 {
-    using VALRITO.Libraries.Common.Http;
-    using VALRITO.Libraries.Common.Http.Contant;
     using VALRITO.Models.Update;
     using VALRITO.Models.Update.Types;
     using System.Collections.Generic;

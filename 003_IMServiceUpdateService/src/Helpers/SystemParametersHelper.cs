@@ -149,10 +149,10 @@ VALUES(@key, @value, @dataType, @description, SYSTEM_USER, SYSUTCDATETIME(),SYST
                     command.CommandText = systemParameterMerge;
                     command.Parameters.Add("@key", SqlDbType.VarChar, 255).Value = systemParameter.Key;
                     // No size is given, so the parameter length is taken from the string sent; a
-                    // null value is sent as NULL only if the caller passes DBNull.
-                    command.Parameters.Add("@value", SqlDbType.VarChar).Value = value;
-                    command.Parameters.Add("@dataType", SqlDbType.VarChar, 255).Value = systemParameter.DataType;
-                    command.Parameters.Add("@description", SqlDbType.VarChar).Value = systemParameter.Description;
+                    // null value is sent as NULL.
+                    command.Parameters.Add("@value", SqlDbType.VarChar).Value = (object)value ?? System.DBNull.Value;
+                    command.Parameters.Add("@dataType", SqlDbType.VarChar, 255).Value = (object)systemParameter.DataType ?? System.DBNull.Value;
+                    command.Parameters.Add("@description", SqlDbType.VarChar).Value = (object)systemParameter.Description ?? System.DBNull.Value;
 
                     try
                     {

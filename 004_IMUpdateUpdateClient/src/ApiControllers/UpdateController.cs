@@ -5,7 +5,6 @@ using VALRITO.Models.Generic.Api.Collection_Json;
 using IMUpdate.UpdateClient.Models;
 using IMUpdate.UpdateClient.Models.ViewModels;
 using VALRITO.Models.Generic;
-using VALRITO.Libraries.Common.RegistryHelper;
 
 namespace IMUpdate.UpdateClient.ApiControllers
 {

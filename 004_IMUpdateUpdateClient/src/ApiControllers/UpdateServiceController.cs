@@ -21,7 +21,7 @@ namespace IMUpdate.UpdateClient.ApiControllers
 
             try
             {
-                var client = new VALRITO.Libraries.Api.ApiConnectionManager(address, "<update-service-api-key>");
+                var client = new VALRITO.Libraries.Api.ApiConnectionManager(address, "00000000-0000-0000-0000-000000000000");
 
                 if (client.IsAlive())
                 {
@@ -363,7 +363,7 @@ namespace IMUpdate.UpdateClient.ApiControllers
         {
             try
             {
-                return PostToService<bool>(address, "ServiceStart", service);
+                return PostToService<VALRITO.Models.Update.Artifacts.RequestStatus>(address, "ServiceStart", service);
             }
             catch (Exception ex)
             {
@@ -382,7 +382,7 @@ namespace IMUpdate.UpdateClient.ApiControllers
         {
             try
             {
-                return PostToService<bool>(address, "ServiceStop", service);
+                return PostToService<VALRITO.Models.Update.Artifacts.RequestStatus>(address, "ServiceStop", service);
             }
             catch (Exception ex)
             {

@@ -563,6 +563,7 @@ namespace IMUpdate.UpdateClient.Controllers
                     if (isAlive)
                     {
                         // Get Artifacts
+                        Helpers.SystemParametersHelper.ProductArtifactsPath.Database = installation.DatabaseInstallation.Database;
                         ApiResponse response = apiConnectionManager.PostAction("SystemParametersGet", Helpers.SystemParametersHelper.ProductArtifactsPath);
                         ApiCollection apiCollection = JsonConvert.DeserializeObject<ApiCollection>(response.Body);
 

@@ -21,11 +21,11 @@ namespace CYNOVIK.Service.UpdateService.Helpers
 
             var nodes = doc.SelectNodes(setting.XmlPath);
 
-            if (setting.Action == SettingsAction.Set)
+            if (setting.Action == SettingsAction.CreateOrUpdate)
             {
                 if (nodes.Count == 0)
                 {
-                    new Exception("No <endpoint> is found in app.config");
+                    throw new Exception("No <endpoint> is found in app.config");
                 }
 
                 var found = false;
@@ -45,14 +45,14 @@ namespace CYNOVIK.Service.UpdateService.Helpers
 
                 if (!found)
                 {
-                    new Exception(String.Format("No <endpoint> with name '{0}' is found in app.config", setting.Name));
+                    throw new Exception(String.Format("No <endpoint> with name '{0}' is found in app.config", setting.Name));
                 }
             }
             else if (setting.Action == SettingsAction.Remove)
             {
                 for (var i = nodes.Count - 1; i >= 0; i--)
                 {
-                    if (nodes[i].Name == setting.Name)
+                    if (nodes[i].Attributes["name"].Value == setting.Name)
                     {
                         nodes[i].ParentNode.RemoveChild(nodes[i]);
                     }
@@ -69,7 +69,7 @@ namespace CYNOVIK.Service.UpdateService.Helpers
 
             var nodes = doc.SelectNodes(setting.XmlPath);
 
-            if (setting.Action == SettingsAction.Set)
+            if (setting.Action == SettingsAction.CreateOrUpdate)
             {
                 if (nodes.Count == 0)
                 {
@@ -144,7 +144,7 @@ namespace CYNOVIK.Service.UpdateService.Helpers
 
             var connection = configuration.ConnectionStrings.ConnectionStrings[setting.Name];
 
-            if (setting.Action == SettingsAction.Set)
+            if (setting.Action == SettingsAction.CreateOrUpdate)
             {
                 if (connection == null)
                 {
@@ -196,7 +196,7 @@ namespace CYNOVIK.Service.UpdateService.Helpers
 
             var nodes = doc.SelectNodes(setting.XmlPath);
 
-            if (setting.Action == SettingsAction.Set)
+            if (setting.Action == SettingsAction.CreateOrUpdate || setting.Action == SettingsAction.CreateOrUpdateRaw)
             {
                 if (nodes.Count == 0)
                 {
@@ -235,7 +235,7 @@ namespace CYNOVIK.Service.UpdateService.Helpers
 
             var nodes = doc.SelectNodes("/configuration/system.serviceModel/services");
 
-            if (setting.Action == SettingsAction.Set)
+            if (setting.Action == SettingsAction.CreateOrUpdate)
             {
                 for (int i = nodes.Count - 1; i >= 0; i--)
                 {
@@ -278,7 +278,7 @@ namespace CYNOVIK.Service.UpdateService.Helpers
 
             var nodes = doc.SelectNodes(setting.XmlPath);
 
-            if (setting.Action == SettingsAction.Set)
+            if (setting.Action == SettingsAction.CreateOrUpdate)
             {
                 if (nodes.Count == 0)
                 {
@@ -377,10 +377,16 @@ namespace CYNOVIK.Service.UpdateService.Helpers
 
             for (var i = 0; i < configuration.ConnectionStrings.ConnectionStrings.Count; i++)
             {
+                // Entries inherited from machine.config are not the file's own and need no restoring.
+                if (!configuration.ConnectionStrings.ConnectionStrings[i].ElementInformation.IsPresent)
+                {
+                    continue;
+                }
+
                 var con = new ConnectionString();
-                // Results are marked Set so they can be fed back into SetConnectionString to
+                // Results are marked CreateOrUpdate so they can be fed back into SetConnectionString to
                 // restore them after an install.
-                con.Action = SettingsAction.Set;
+                con.Action = SettingsAction.CreateOrUpdate;
                 con.Name = configuration.ConnectionStrings.ConnectionStrings[i].Name;
                 con.Value = configuration.ConnectionStrings.ConnectionStrings[i].ConnectionString;
                 con.ProviderName = configuration.ConnectionStrings.ConnectionStrings[i].ProviderName;
@@ -406,7 +412,7 @@ namespace CYNOVIK.Service.UpdateService.Helpers
             for (var i = nodes.Count - 1; i >= 0; i--)
             {
                 var endpoint = new EndPoint();
-                endpoint.Action = SettingsAction.Set;
+                endpoint.Action = SettingsAction.CreateOrUpdate;
                 if (nodes[i].Attributes["name"] != null)
                 {
                     endpoint.Name = nodes[i].Attributes["name"].Value;
@@ -431,7 +437,7 @@ namespace CYNOVIK.Service.UpdateService.Helpers
                 return null;
             }
 
-            result.Action = SettingsAction.Set;
+            result.Action = SettingsAction.CreateOrUpdate;
             // The returned node still belongs to the document loaded here. SetIdentityValuesRaw
             // imports its children, which is why it can be applied to another file.
             result.XmlNode = nodes[0];
@@ -456,7 +462,7 @@ namespace CYNOVIK.Service.UpdateService.Helpers
             for (var i = nodes.Count - 1; i >= 0; i--)
             {
                 var appSetting = new Add();
-                appSetting.Action = SettingsAction.Set;
+                appSetting.Action = SettingsAction.CreateOrUpdate;
                 appSetting.Key = nodes[i].Attributes["key"].Value;
                 appSetting.Value = nodes[i].Attributes["value"].Value;
                 result.Add(appSetting);
@@ -477,7 +483,7 @@ namespace CYNOVIK.Service.UpdateService.Helpers
                 return null;
             }
 
-            result.Action = SettingsAction.Set;
+            result.Action = SettingsAction.CreateOrUpdate;
             result.XmlNode = nodes[0];
             
             return result;

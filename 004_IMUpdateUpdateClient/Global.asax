@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="IMUpdate.UpdateClient.MvcApplication" Language="C#" %>

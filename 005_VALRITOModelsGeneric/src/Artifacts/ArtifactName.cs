@@ -1,0 +1,53 @@
+namespace VALRITO.Models.Generic.Artifacts
+{
+    using Newtonsoft.Json;
+    using System;
+
+    /// <summary>
+    /// The name of an artifact, written in JSON as a plain string.
+    /// </summary>
+    [Serializable]
+    [JsonConverter(typeof(ArtifactNameConverter))]
+    public sealed class ArtifactName
+    {
+        private readonly string _value;
+
+        public ArtifactName(string name)
+        {
+            _value = name;
+        }
+
+        public static explicit operator ArtifactName(string name)
+        {
+            return name == null ? null : new ArtifactName(name);
+        }
+
+        public static implicit operator string(ArtifactName name)
+        {
+            return name == null ? null : name._value;
+        }
+
+        public override string ToString()
+        {
+            return _value;
+        }
+
+        private class ArtifactNameConverter : JsonConverter
+        {
+            public override bool CanConvert(Type objectType)
+            {
+                return objectType == typeof(ArtifactName);
+            }
+
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                return (ArtifactName)(reader.Value == null ? null : reader.Value.ToString());
+            }
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+            {
+                writer.WriteValue(value.ToString());
+            }
+        }
+    }
+}

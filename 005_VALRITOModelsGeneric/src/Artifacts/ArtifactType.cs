@@ -1,0 +1,12 @@
+namespace VALRITO.Models.Generic.Artifacts
+{
+    using System;
+
+    [Serializable]
+    public enum ArtifactType
+    {
+        Service,
+        Database,
+        WebApplication
+    }
+}

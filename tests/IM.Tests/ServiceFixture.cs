@@ -1,0 +1,103 @@
+namespace IM.Tests
+{
+    using Newtonsoft.Json;
+    using System;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Net;
+    using System.Threading;
+    using VALRITO.Libraries.Api;
+    using VALRITO.Models.Generic.Api.Collection_Json;
+    using Xunit;
+
+    [CollectionDefinition("Service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+
+    /// <summary>
+    /// The answer of one call to the update service.
+    /// </summary>
+    public class ApiResult
+    {
+        public HttpStatusCode Status { get; set; }
+        public string Raw { get; set; }
+        public ApiCollection Body { get; set; }
+
+        public T Data<T>()
+        {
+            return Body.ToObject<T>();
+        }
+    }
+
+    /// <summary>
+    /// Starts the update service host under mono-service, as the README does, unless it already
+    /// answers, and calls its operations over HTTP.
+    /// </summary>
+    public class ServiceFixture : IDisposable
+    {
+        public const string ApiKey = "00000000-0000-0000-0000-000000000000";
+
+        public string BaseAddress { get; } = System.Environment.GetEnvironmentVariable("IM_SERVICE_ADDRESS") ?? "http://localhost:8733/IMUpdateService/";
+
+        /// <summary>
+        /// The folder of the running host, where its upload folder lies.
+        /// </summary>
+        public string ServiceFolder { get; }
+
+        private readonly string _lockFile;
+
+        public ServiceFixture()
+        {
+            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
+            ServiceFolder = System.Environment.GetEnvironmentVariable("IM_SERVICE_FOLDER") ?? Path.Combine(root, "001_IMServiceUpdateServiceHost", "bin", "Debug", "net48");
+            if (new ApiConnectionManager(BaseAddress, ApiKey).IsAlive())
+            {
+                return;
+            }
+
+            _lockFile = Path.Combine(Path.GetTempPath(), "im-update-service-tests.lock");
+            File.Delete(_lockFile);
+            Process.Start(new ProcessStartInfo("mono-service", string.Format("-l:{0} -d:{1} IM.Service.UpdateServiceHost.exe", _lockFile, ServiceFolder)) { UseShellExecute = false }).WaitForExit();
+            for (int i = 0; i < 120 && !new ApiConnectionManager(BaseAddress, ApiKey).IsAlive(); i++)
+            {
+                Thread.Sleep(500);
+            }
+        }
+
+        public ApiResult Post(string operation, object body)
+        {
+            return Call("POST", operation, body);
+        }
+
+        public ApiResult Put(string operation, object body)
+        {
+            return Call("PUT", operation, body);
+        }
+
+        public ApiResult Get(string operation)
+        {
+            return Call("GET", operation, null);
+        }
+
+        public ApiResult Call(string method, string operation, object body, string apiKey = ApiKey)
+        {
+            var manager = new ApiConnectionManager(BaseAddress, apiKey);
+            ApiResponse response = method == "GET" ? manager.GetAction(operation) : method == "PUT" ? manager.PutAction(operation, body) : manager.PostAction(operation, body);
+            if (response.Body == null)
+            {
+                throw response.Exception;
+            }
+
+            return new ApiResult { Status = response.StatusCode, Raw = response.Body, Body = JsonConvert.DeserializeObject<ApiCollection>(response.Body) };
+        }
+
+        public void Dispose()
+        {
+            if (_lockFile != null && File.Exists(_lockFile))
+            {
+                Process.Start("kill", File.ReadAllText(_lockFile).Trim()).WaitForExit();
+            }
+        }
+    }
+}
