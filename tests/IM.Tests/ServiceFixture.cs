@@ -46,6 +46,8 @@ namespace IM.Tests
         public string ServiceFolder { get; }
 
         private readonly string _lockFile;
+        private string _otherLockFile;
+        private string _otherServiceAddress;
 
         public ServiceFixture()
         {
@@ -57,12 +59,43 @@ namespace IM.Tests
             }
 
             _lockFile = Path.Combine(Path.GetTempPath(), "im-update-service-tests.lock");
-            File.Delete(_lockFile);
-            Process.Start(new ProcessStartInfo("mono-service", string.Format("-l:{0} -d:{1} IM.Service.UpdateServiceHost.exe", _lockFile, ServiceFolder)) { UseShellExecute = false }).WaitForExit();
-            for (int i = 0; i < 120 && !new ApiConnectionManager(BaseAddress, ApiKey).IsAlive(); i++)
+            StartService(_lockFile, ServiceFolder, BaseAddress);
+        }
+
+        private static void StartService(string lockFile, string folder, string address)
+        {
+            File.Delete(lockFile);
+            Process.Start(new ProcessStartInfo("mono-service", string.Format("-l:{0} -d:{1} IM.Service.UpdateServiceHost.exe", lockFile, folder)) { UseShellExecute = false }).WaitForExit();
+            for (int i = 0; i < 120 && !new ApiConnectionManager(address, ApiKey).IsAlive(); i++)
             {
                 Thread.Sleep(500);
             }
+        }
+
+        /// <summary>
+        /// A second copy of the update service on its own port, for the operations that ask
+        /// another service: Mono's WCF serves one HTTP request at a time, so a service cannot
+        /// answer a call that it makes to itself.
+        /// </summary>
+        public string OtherServiceAddress()
+        {
+            if (_otherServiceAddress == null)
+            {
+                string folder = Path.Combine(Path.GetTempPath(), "im-update-service-other");
+                Directory.CreateDirectory(folder);
+                foreach (string file in Directory.GetFiles(ServiceFolder))
+                {
+                    File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
+                }
+
+                string config = Path.Combine(folder, "IM.Service.UpdateServiceHost.exe.config");
+                File.WriteAllText(config, File.ReadAllText(config).Replace("localhost:8733", "localhost:8738"));
+                _otherServiceAddress = "http://localhost:8738/IMUpdateService/";
+                _otherLockFile = Path.Combine(folder, "service.lock");
+                StartService(_otherLockFile, folder, _otherServiceAddress);
+            }
+
+            return _otherServiceAddress;
         }
 
         public ApiResult Post(string operation, object body)
@@ -94,9 +127,12 @@ namespace IM.Tests
 
         public void Dispose()
         {
-            if (_lockFile != null && File.Exists(_lockFile))
+            foreach (string lockFile in new[] { _lockFile, _otherLockFile })
             {
-                Process.Start("kill", File.ReadAllText(_lockFile).Trim()).WaitForExit();
+                if (lockFile != null && File.Exists(lockFile))
+                {
+                    Process.Start("kill", "-KILL " + File.ReadAllText(lockFile).Trim()).WaitForExit();
+                }
             }
         }
     }

@@ -69,7 +69,7 @@ namespace IM.Service.UpdateService.Helpers
                 string pathTemplate = serverPath.Path;
                 // For "C:\A\B" the list becomes "C:\", "A", "B". Path.Combine needs "C:\" rather
                 // than "C:", which would again mean the current folder on the drive.
-                string firstPath = dirList.First() + "\\";
+                string firstPath = dirList.First() + Path.DirectorySeparatorChar;
 
                 // A UNC path such as "\\srv\share\x" splits into "", "", "srv", ...; the two empty
                 // items are dropped and the leading "\\" is put back.

@@ -48,6 +48,9 @@ namespace IM.Libraries.Contracts.Formatters
             /// </summary>
             public void DeserializeRequest(Message message, object[] parameters)
             {
+                // The operations read the request's address from the match that the web formatter
+                // records; this formatter takes its place, so it records the address.
+                WebOperationContext.Current.IncomingRequest.UriTemplateMatch = new UriTemplateMatch { RequestUri = message.Headers.To };
                 using (var stream = new MemoryStream())
                 {
                     using (XmlDictionaryReader reader = message.GetReaderAtBodyContents())
