@@ -7,7 +7,7 @@ namespace VALRITO.Models.Generic.Artifacts
     /// The name of an artifact, written in JSON as a plain string.
     /// </summary>
     [Serializable]
-    [JsonConverter(typeof(ArtifactNameConverter))]
+    [JsonConverter(typeof(PlainStringConverter))]
     public sealed class ArtifactName
     {
         private readonly string _value;
@@ -30,24 +30,6 @@ namespace VALRITO.Models.Generic.Artifacts
         public override string ToString()
         {
             return _value;
-        }
-
-        private class ArtifactNameConverter : JsonConverter
-        {
-            public override bool CanConvert(Type objectType)
-            {
-                return objectType == typeof(ArtifactName);
-            }
-
-            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
-            {
-                return (ArtifactName)(reader.Value == null ? null : reader.Value.ToString());
-            }
-
-            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
-            {
-                writer.WriteValue(value.ToString());
-            }
         }
     }
 }

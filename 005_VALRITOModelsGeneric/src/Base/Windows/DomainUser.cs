@@ -7,7 +7,7 @@ namespace VALRITO.Models.Generic.Base.Windows
     /// A Windows account written as "DOMAIN\user"; a name without a domain has an empty domain.
     /// </summary>
     [Serializable]
-    [JsonConverter(typeof(DomainUserConverter))]
+    [JsonConverter(typeof(PlainStringConverter))]
     public sealed class DomainUser
     {
         private const char DOMAIN_SPLIT = '\\';
@@ -42,24 +42,6 @@ namespace VALRITO.Models.Generic.Base.Windows
         public override string ToString()
         {
             return _value;
-        }
-
-        private class DomainUserConverter : JsonConverter
-        {
-            public override bool CanConvert(Type objectType)
-            {
-                return objectType == typeof(DomainUser);
-            }
-
-            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
-            {
-                return (DomainUser)(reader.Value == null ? null : reader.Value.ToString());
-            }
-
-            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
-            {
-                writer.WriteValue(value.ToString());
-            }
         }
     }
 }
