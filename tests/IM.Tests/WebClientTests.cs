@@ -240,17 +240,47 @@ namespace IM.Tests
             Assert.Contains("The Log Agent Value Id in use on an other Log Agent", refused);
         }
 
+        /// <summary>
+        /// The update service fetches the diagnostics from the artifact that ProductArtifactsPath
+        /// names; here a listener of this test answers as the Logging Service does, with its log
+        /// compressed.
+        /// </summary>
         [Fact]
         public void DiagnosticsDownload_DownloadsTheLogOfTheServiceThatProductArtifactsPathNames()
         {
-            var artifacts = new List<Artifact> { new Artifact { Name = (ArtifactName)"LoggingService", Uri = "URI=" + _fixture.BaseAddress + ";X-ApiKey=" + ServiceFixture.ApiKey } };
-            Assert.Equal(HttpStatusCode.OK, _fixture.Post("SystemParametersSet", new SystemParameter { Key = "ProductArtifactsPath", Value = JsonConvert.SerializeObject(artifacts), DataType = "string", Database = Database }).Status);
+            var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            string address = "http://localhost:" + ((IPEndPoint)port.LocalEndpoint).Port + "/LoggingService/";
+            port.Stop();
+            byte[] log = Encoding.UTF8.GetBytes("Logging Service log " + Guid.NewGuid());
 
-            HttpResponseMessage response = Get("Environment/DiagnosticsDownload?artifactName=LoggingService&" + Query);
+            using (var listener = new HttpListener())
+            using (var compressed = new MemoryStream())
+            {
+                using (var gzip = new System.IO.Compression.GZipStream(compressed, System.IO.Compression.CompressionMode.Compress, true))
+                {
+                    gzip.Write(log, 0, log.Length);
+                }
 
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal(_fixture.Get("DiagnosticsDownload").Data<Transfer>().Name, response.Content.Headers.ContentDisposition.FileName);
-            Assert.NotEmpty(response.Content.ReadAsByteArrayAsync().Result);
+                listener.Prefixes.Add(address);
+                listener.Start();
+                listener.GetContextAsync().ContinueWith(request =>
+                {
+                    var transfer = new Transfer { Name = "LoggingService.log", ContentType = "text/plain", Content = compressed.ToArray() };
+                    byte[] answer = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new ApiCollection { Collection = new Collection { Items = new List<Item> { new Item { Data = transfer } } } }));
+                    request.Result.Response.ContentType = "application/json";
+                    request.Result.Response.OutputStream.Write(answer, 0, answer.Length);
+                    request.Result.Response.Close();
+                });
+                var artifacts = new List<Artifact> { new Artifact { Name = (ArtifactName)"LoggingService", Uri = address } };
+                Assert.Equal(HttpStatusCode.OK, _fixture.Post("SystemParametersSet", new SystemParameter { Key = "ProductArtifactsPath", Value = JsonConvert.SerializeObject(artifacts), DataType = "string", Description = "Artifacts", Database = Database }).Status);
+
+                HttpResponseMessage response = Get("Environment/DiagnosticsDownload?artifactName=LoggingService&" + Query);
+
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                Assert.Equal("LoggingService.log", response.Content.Headers.ContentDisposition.FileName);
+                Assert.Equal(log, response.Content.ReadAsByteArrayAsync().Result);
+            }
         }
 
         #endregion
