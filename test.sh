@@ -16,4 +16,5 @@ nginx -p "$WEBCLIENT/" -c nginx.conf
 trap 'kill $SQLSERVER_PID $WEBCLIENT_PID; nginx -p "$WEBCLIENT/" -c nginx.conf -s stop' EXIT
 for i in $(seq 50); do (echo > /dev/tcp/127.0.0.1/1433) 2>/dev/null && break; sleep 0.2; done
 for i in $(seq 120); do curl -sf -o /dev/null -m 60 http://127.0.0.1:8090/ && break; sleep 1; done
-mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/IM.Tests/bin/Debug/net48/IM.Tests.dll
+PACKAGES="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
+mono "$PACKAGES/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/IM.Tests/bin/Debug/net48/IM.Tests.dll
