@@ -97,14 +97,7 @@ namespace IM.Tests
         [Fact]
         public void Upload_WritesTheZipIntoTheUploadFolderOfItsVersion()
         {
-            byte[] content;
-            using (var zip = new Ionic.Zip.ZipFile())
-            using (var stream = new MemoryStream())
-            {
-                zip.AddEntry("version.txt", Encoding.UTF8.GetBytes("3.1.0.0"));
-                zip.Save(stream);
-                content = stream.ToArray();
-            }
+            byte[] content = ServiceFixture.Zip("version.txt", "3.1.0.0");
 
             var result = _fixture.Post("Upload", new UploadZipFile { Version = new Version(3, 1, 0, 0), Filename = _name + ".zip", File = Convert.ToBase64String(content) });
 

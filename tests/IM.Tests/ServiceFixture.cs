@@ -5,6 +5,7 @@ namespace IM.Tests
     using System.Diagnostics;
     using System.IO;
     using System.Net;
+    using System.Text;
     using System.Threading;
     using VALRITO.Libraries.Api;
     using VALRITO.Models.Generic.Api.Collection_Json;
@@ -38,6 +39,11 @@ namespace IM.Tests
     {
         public const string ApiKey = "00000000-0000-0000-0000-000000000000";
 
+        /// <summary>
+        /// The repository's folder, above the test assembly's bin/Debug/net48.
+        /// </summary>
+        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
+
         public string BaseAddress { get; } = System.Environment.GetEnvironmentVariable("IM_SERVICE_ADDRESS") ?? "http://localhost:8733/IMUpdateService/";
 
         /// <summary>
@@ -51,8 +57,7 @@ namespace IM.Tests
 
         public ServiceFixture()
         {
-            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
-            ServiceFolder = System.Environment.GetEnvironmentVariable("IM_SERVICE_FOLDER") ?? Path.Combine(root, "001_IMServiceUpdateServiceHost", "bin", "Debug", "net48");
+            ServiceFolder = System.Environment.GetEnvironmentVariable("IM_SERVICE_FOLDER") ?? Path.Combine(Root, "001_IMServiceUpdateServiceHost", "bin", "Debug", "net48");
             if (new ApiConnectionManager(BaseAddress, ApiKey).IsAlive())
             {
                 return;
@@ -96,6 +101,24 @@ namespace IM.Tests
             }
 
             return _otherServiceAddress;
+        }
+
+        /// <summary>
+        /// A zip, in memory, of the entries given as pairs of name and text.
+        /// </summary>
+        public static byte[] Zip(params string[] namesAndContents)
+        {
+            using (var zip = new Ionic.Zip.ZipFile())
+            using (var stream = new MemoryStream())
+            {
+                for (int i = 0; i < namesAndContents.Length; i += 2)
+                {
+                    zip.AddEntry(namesAndContents[i], Encoding.UTF8.GetBytes(namesAndContents[i + 1]));
+                }
+
+                zip.Save(stream);
+                return stream.ToArray();
+            }
         }
 
         public ApiResult Post(string operation, object body)

@@ -203,16 +203,10 @@ namespace IM.Tests
         /// </summary>
         private void Upload(string filename, string dllText)
         {
-            using (var zip = new ZipFile())
-            using (var stream = new MemoryStream())
-            {
-                zip.AddEntry("ShopWeb/web.config", File.ReadAllText(Path.Combine(TestData, "web.config")));
-                zip.AddEntry("ShopWeb/bin/Shop.dll", dllText);
-                zip.Save(stream);
+            byte[] content = ServiceFixture.Zip("ShopWeb/web.config", File.ReadAllText(Path.Combine(TestData, "web.config")), "ShopWeb/bin/Shop.dll", dllText);
 
-                ApiResult result = _fixture.Post("Upload", new VALRITO.Models.Update.Upload.ZipFile { Version = PackageVersion, Filename = filename, File = Convert.ToBase64String(stream.ToArray()) });
-                Assert.Equal(HttpStatusCode.OK, result.Status);
-            }
+            ApiResult result = _fixture.Post("Upload", new VALRITO.Models.Update.Upload.ZipFile { Version = PackageVersion, Filename = filename, File = Convert.ToBase64String(content) });
+            Assert.Equal(HttpStatusCode.OK, result.Status);
         }
 
         private static string NewInstallPath()

@@ -34,8 +34,7 @@ namespace IM.Tests
         private const string EnvironmentName = "Test";
         private const string DatabaseName = "IMConfigWebClient";
 
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
-        private static readonly string WebClientFolder = System.Environment.GetEnvironmentVariable("IM_WEBCLIENT_FOLDER") ?? Path.Combine(Root, "004_IMUpdateUpdateClient");
+        private static readonly string WebClientFolder = System.Environment.GetEnvironmentVariable("IM_WEBCLIENT_FOLDER") ?? Path.Combine(ServiceFixture.Root, "004_IMUpdateUpdateClient");
         private static readonly string WebClientAddress = System.Environment.GetEnvironmentVariable("IM_WEBCLIENT_ADDRESS") ?? "http://127.0.0.1:8090/";
         private static readonly Lazy<int> PublishedDatabase = new Lazy<int>(PublishDatabase);
 
@@ -70,7 +69,7 @@ namespace IM.Tests
 
         private static int PublishDatabase()
         {
-            string sqlPackage = Path.Combine(Root, "stubs", "SqlPackage", "bin", "Debug", "net48", "SqlPackage.exe");
+            string sqlPackage = Path.Combine(ServiceFixture.Root, "stubs", "SqlPackage", "bin", "Debug", "net48", "SqlPackage.exe");
             string dacPac = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData", "IMConfig.dacpac");
             using (var process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" /Action:Publish /TargetServerName:localhost /TargetDatabaseName:{1} \"/SourceFile:{2}\"", sqlPackage, DatabaseName, dacPac)) { UseShellExecute = false }))
             {
@@ -91,15 +90,6 @@ namespace IM.Tests
             }
 
             return versions.Select(version => Directory.CreateDirectory(Path.Combine(folder, version)).FullName).ToArray();
-        }
-
-        private static void Zip(string path, string entryName, string content)
-        {
-            using (var zip = new Ionic.Zip.ZipFile())
-            {
-                zip.AddEntry(entryName, Encoding.UTF8.GetBytes(content));
-                zip.Save(path);
-            }
         }
 
         private HttpResponseMessage Get(string pathAndQuery)
@@ -173,10 +163,10 @@ namespace IM.Tests
         {
             string folder = Versions("3.0.0.0")[0];
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData", "IMConfig.dacpac"), Path.Combine(folder, "IMConfig.dacpac"));
-            Zip(Path.Combine(folder, "IMLog.dacpac"), "DacMetadata.xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?><DacType xmlns=\"http://schemas.microsoft.com/sqlserver/dac/Serialization/2012/02\"><Name>IMLog</Name><Version>1.1.0.0</Version></DacType>");
+            File.WriteAllBytes(Path.Combine(folder, "IMLog.dacpac"), ServiceFixture.Zip("DacMetadata.xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?><DacType xmlns=\"http://schemas.microsoft.com/sqlserver/dac/Serialization/2012/02\"><Name>IMLog</Name><Version>1.1.0.0</Version></DacType>"));
             foreach (string zip in new[] { "logapi", "loggingservice", "monitoringservice", "webapi", "webclient" })
             {
-                Zip(Path.Combine(folder, zip + ".zip"), "version.txt", "3.0.1.0\r\n");
+                File.WriteAllBytes(Path.Combine(folder, zip + ".zip"), ServiceFixture.Zip("version.txt", "3.0.1.0\r\n"));
             }
 
             string page = Page("Environment/Details?" + Query);

@@ -6,7 +6,6 @@ namespace IM.Tests
     using System.Linq;
     using System.Net;
     using System.ServiceProcess;
-    using System.Text;
     using System.Xml.Linq;
     using VALRITO.Models.Update;
     using VALRITO.Models.Update.AppSettings;
@@ -53,16 +52,10 @@ namespace IM.Tests
                 + "<system.serviceModel><services><service name=\"Svc\"><endpoint name=\"Api\" address=\"http://packaged/\" binding=\"webHttpBinding\" contract=\"Svc\" /></service></services></system.serviceModel>"
                 + "</configuration>";
 
-            using (var zip = new Ionic.Zip.ZipFile())
-            using (var stream = new MemoryStream())
-            {
-                zip.AddEntry("Svc/Svc.exe", Encoding.UTF8.GetBytes(content));
-                zip.AddEntry("Svc/Svc.exe.config", Encoding.UTF8.GetBytes(config));
-                zip.Save(stream);
+            byte[] zip = ServiceFixture.Zip("Svc/Svc.exe", content, "Svc/Svc.exe.config", config);
 
-                var upload = _fixture.Post("Upload", new UploadZipFile { Version = version, Filename = _name + ".zip", File = Convert.ToBase64String(stream.ToArray()) });
-                Assert.Equal(HttpStatusCode.OK, upload.Status);
-            }
+            var upload = _fixture.Post("Upload", new UploadZipFile { Version = version, Filename = _name + ".zip", File = Convert.ToBase64String(zip) });
+            Assert.Equal(HttpStatusCode.OK, upload.Status);
         }
 
         private WindowsService Service(string serviceName = null)
