@@ -33,7 +33,6 @@ namespace IM.Libraries.Contracts
                 foreach (EndpointDispatcher endpointDispatcher in channelDispatcher.Endpoints)
                 {
                     endpointDispatcher.DispatchRuntime.InstanceProvider = this;
-                    endpointDispatcher.DispatchRuntime.ConcurrencyMode = ConcurrencyMode.Multiple;
                 }
             }
         }
