@@ -15,7 +15,8 @@ namespace SqlServer
         public Storage(string dataFolder)
         {
             DataFolder = dataFolder;
-            Directory.CreateDirectory(dataFolder);
+            Directory.CreateDirectory(Path.Combine(dataFolder, "data"));
+            Directory.CreateDirectory(Path.Combine(dataFolder, "log"));
             using (var connection = Open(FileOf("master")))
             {
                 Run(connection, @"CREATE TABLE IF NOT EXISTS sys_databases (database_id INTEGER PRIMARY KEY AUTOINCREMENT, name nvarchar(128) COLLATE NOCASE NOT NULL UNIQUE, create_date datetime NOT NULL, collation_name nvarchar(128), state_desc nvarchar(60), recovery_model_desc nvarchar(60), compatibility_level tinyint);
