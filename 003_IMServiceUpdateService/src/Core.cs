@@ -51,11 +51,13 @@ namespace IM.Service.UpdateService
                 LogError("Failed to start", ex);
 
                 // Set event source and log to event
-                EventLog eventViewer = new EventLog("Application");
-                // Entries are written under the service name as the event source, so that source
-                // must exist or be creatable by the service account.
-                eventViewer.Source = _settings.ServiceName;
-                eventViewer.WriteEntry(ex.ToString(), EventLogEntryType.Error);
+                using (EventLog eventViewer = new EventLog("Application"))
+                {
+                    // Entries are written under the service name as the event source, so that source
+                    // must exist or be creatable by the service account.
+                    eventViewer.Source = _settings.ServiceName;
+                    eventViewer.WriteEntry(ex.ToString(), EventLogEntryType.Error);
+                }
 
                 // Return error
                 throw;

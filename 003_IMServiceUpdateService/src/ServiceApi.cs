@@ -1343,6 +1343,14 @@ namespace IM.Service.UpdateService
             var baseFolder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             var filePath = Path.Combine(baseFolder, "upload", database.Version.ToString(), database.Filename);
 
+            if (!IsPathInsideFolder(Path.Combine(baseFolder, "upload", database.Version.ToString()), filePath))
+            {
+                return Response_BadRequest(
+                    "400",
+                    "Invalid parameter",
+                    "The database parameter 'Filename' must be a file name inside the upload folder!");
+            }
+
             LogDebug("Start DeployDatabase");
 
             // Install database
@@ -1392,6 +1400,14 @@ namespace IM.Service.UpdateService
             // Get base folder
             var baseFolder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             var filePath = Path.Combine(baseFolder, "upload", database.Version.ToString(), database.Filename);
+
+            if (!IsPathInsideFolder(Path.Combine(baseFolder, "upload", database.Version.ToString()), filePath))
+            {
+                return Response_BadRequest(
+                    "400",
+                    "Invalid parameter",
+                    "The database parameter 'Filename' must be a file name inside the upload folder!");
+            }
 
             string log;
 
@@ -2346,12 +2362,12 @@ namespace IM.Service.UpdateService
             collection.Items = new List<Item>();
 
             VALRITO.Libraries.Api.Extentions.Cache cache = new VALRITO.Libraries.Api.Extentions.Cache();
-            var webSites = (List<Site>)cache.Get("IMUpdateServiceGetAllWebSites");
+            var webSites = (List<Site>)cache.Get("IMUpdateServiceGetAllWebSites" + application.Server);
             if (webSites == null)
             {
                 IISAdministration server = new IISAdministration();
                 webSites = server.GetAllWebSites(application.Server);
-                cache.Add("IMUpdateServiceGetAllWebSites", webSites, VALRITO.Libraries.Api.Extentions.CachePriority.NotRemovable, 5);
+                cache.Add("IMUpdateServiceGetAllWebSites" + application.Server, webSites, VALRITO.Libraries.Api.Extentions.CachePriority.NotRemovable, 5);
             }
 
             foreach (Site site in webSites)
@@ -2597,12 +2613,12 @@ namespace IM.Service.UpdateService
             collection.Items = new List<Item>();
 
             VALRITO.Libraries.Api.Extentions.Cache cache = new VALRITO.Libraries.Api.Extentions.Cache();
-            var applicationPools = (List<ApplicationPool>)cache.Get("IMUpdateServiceGetApplicationPools");
+            var applicationPools = (List<ApplicationPool>)cache.Get("IMUpdateServiceGetApplicationPools" + application.Server);
             if (applicationPools == null)
             {
                 IISAdministration server = new IISAdministration();
                 applicationPools = server.GetApplicationPools(application.Server);
-                cache.Add("IMUpdateServiceGetApplicationPools", applicationPools, VALRITO.Libraries.Api.Extentions.CachePriority.NotRemovable, 5);
+                cache.Add("IMUpdateServiceGetApplicationPools" + application.Server, applicationPools, VALRITO.Libraries.Api.Extentions.CachePriority.NotRemovable, 5);
             }
 
             foreach (var pool in applicationPools)
@@ -2664,6 +2680,15 @@ namespace IM.Service.UpdateService
 
                 ApiCollection response;
                 var zipPath = Path.Combine(baseFolder, "upload", application.Version.ToString(), application.Filename);
+
+                if (!IsPathInsideFolder(Path.Combine(baseFolder, "upload", application.Version.ToString()), zipPath))
+                {
+                    return Response_BadRequest(
+                        "400",
+                        "Invalid parameter",
+                        "The application parameter 'Filename' must be a file name inside the upload folder!");
+                }
+
                 var installPath = GetInstallPath(application.Server, application.Path, out response);
                 if (response != null)
                 {
@@ -2733,6 +2758,15 @@ namespace IM.Service.UpdateService
 
                 ApiCollection response;
                 var zipPath = Path.Combine(baseFolder, "upload", application.Version.ToString(), application.Filename);
+
+                if (!IsPathInsideFolder(Path.Combine(baseFolder, "upload", application.Version.ToString()), zipPath))
+                {
+                    return Response_BadRequest(
+                        "400",
+                        "Invalid parameter",
+                        "The application parameter 'Filename' must be a file name inside the upload folder!");
+                }
+
                 var installPath = GetInstallPath(application.Server, application.Path, out response);
                 var backupPath = Path.Combine(baseFolder, "backup");
 
@@ -3961,6 +3995,14 @@ namespace IM.Service.UpdateService
             // zip file
             var zipPath = Path.Combine(baseFolder, "upload", service.Version.ToString(), service.Filename);
 
+            if (!IsPathInsideFolder(Path.Combine(baseFolder, "upload", service.Version.ToString()), zipPath))
+            {
+                return Response_BadRequest(
+                    "400",
+                    "Invalid parameter",
+                    "The service parameter 'Filename' must be a file name inside the upload folder!");
+            }
+
             // get path
             ApiCollection response;
             var path = GetInstallPath(service.Server, service.Path, out response);
@@ -4027,6 +4069,15 @@ namespace IM.Service.UpdateService
 
             // zip file
             var zipPath = Path.Combine(baseFolder, "upload", service.Version.ToString(), service.Filename);
+
+            if (!IsPathInsideFolder(Path.Combine(baseFolder, "upload", service.Version.ToString()), zipPath))
+            {
+                return Response_BadRequest(
+                    "400",
+                    "Invalid parameter",
+                    "The service parameter 'Filename' must be a file name inside the upload folder!");
+            }
+
             var backupPath = Path.Combine(baseFolder, "backup");
 
             // get path
@@ -4102,6 +4153,8 @@ namespace IM.Service.UpdateService
                 {
                     throw new Exception(string.Format("Update cloud not start service after update a rolback have ben done '{0}'", statusMessage.Message));
                 }
+
+                throw;
             }
 
             LogDebug(string.Format("Updated windows service\r\n{0}", log));

@@ -4,6 +4,7 @@ namespace IM.Tests
     using System.ComponentModel;
     using System.IO;
     using System.Net;
+    using System.Runtime.Serialization.Formatters.Binary;
     using VALRITO.Models.Update;
     using VALRITO.Models.Update.Types;
     using Xunit;
@@ -62,6 +63,22 @@ namespace IM.Tests
 
             Assert.Equal(HttpStatusCode.BadRequest, result.Status);
             Assert.Equal("Missing parameter", result.Body.Collection.Error.Title);
+        }
+
+        [Fact]
+        public void Account_BinarySerializedIsRestoredWithItsNameAndPassword()
+        {
+            var formatter = new BinaryFormatter();
+            using (var stream = new MemoryStream())
+            {
+                formatter.Serialize(stream, Account("ImPassword1"));
+                stream.Position = 0;
+
+                var account = (Account)formatter.Deserialize(stream);
+
+                Assert.Equal(@"IMTEST\imuser", (string)account.Name);
+                Assert.Equal("ImPassword1", (string)account.Password);
+            }
         }
 
         [Fact]

@@ -1,10 +1,13 @@
 namespace IM.Tests
 {
     using IM.Libraries.Utils;
+    using IM.Service.UpdateService.Helpers;
     using System;
+    using System.Diagnostics;
     using System.IO;
     using System.Net;
     using System.Text;
+    using System.Threading.Tasks;
     using System.Xml.Linq;
     using VALRITO.Models.Update.IM.Config;
     using VALRITO.Models.Update.Types;
@@ -220,6 +223,23 @@ namespace IM.Tests
             Assert.Equal(HttpStatusCode.OK, _fixture.Put("DatabaseUpdate", NewDatabase(Version2, _name + ".dacpac")).Status);
 
             Assert.Equal(HttpStatusCode.OK, _fixture.Put("DatabaseUpdate", NewDatabase(Version2, "missing.dacpac")).Status);
+        }
+
+        /// <summary>
+        /// A SqlPackage.exe that writes more error output than a pipe holds before it exits, as a failing deploy can.
+        /// </summary>
+        [Fact]
+        public void DeployWithSqlPackage_ReadsAllOfALargeErrorOutput()
+        {
+            string sqlPackage = Path.Combine(Path.GetTempPath(), _name + ".sh");
+            File.WriteAllText(sqlPackage, "#!/bin/sh\nseq 1 2000 | sed 's/^/*** Could not deploy package, error line /' >&2\nexit 1\n");
+            Process.Start("chmod", "+x " + sqlPackage).WaitForExit();
+
+            var deploy = Task.Run(() => DatabaseHelper.DeployWithSqlPackage(sqlPackage, _name, "localhost", _name + ".dacpac"));
+
+            Assert.True(deploy.Wait(TimeSpan.FromMinutes(1)));
+            Assert.Contains("error line 2000" + Environment.NewLine, deploy.Result);
+            Assert.EndsWith("Exit code: 1", deploy.Result);
         }
 
         #endregion

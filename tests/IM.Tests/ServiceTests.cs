@@ -1,5 +1,6 @@
 namespace IM.Tests
 {
+    using IM.Service.UpdateService.Helpers;
     using System.IO;
     using System.Net;
     using VALRITO.Libraries.Common.Generic;
@@ -72,6 +73,10 @@ namespace IM.Tests
             var values = result.Body.Collection.Items.ConvertAll(i => Newtonsoft.Json.Linq.JObject.FromObject(i.Data)["Value"].ToString());
             values.Sort();
             Assert.Equal(new[] { Path.Combine(root, "Albatross"), Path.Combine(root, "Alpha") }, values);
+
+            // A name with no existing folder above it has no suggestions.
+            Assert.Empty(PathHelper.GetDirectories(new ServerPath { Server = "localhost", Path = "" }));
+            Assert.Empty(PathHelper.GetDirectories(new ServerPath { Server = "localhost", Path = "NoSuchFolder" }));
         }
 
         [Fact]

@@ -68,6 +68,9 @@ namespace IM.Tests
             List<AutocompleteInformation> sites = Suggestions(result);
             Assert.Equal(new[] { "Default Web Site" }, sites.Select(site => site.Value));
             Assert.Contains("*:80:(http)", sites[0].Description);
+
+            // The sites just listed are those of this machine, not of a server that cannot be reached.
+            Assert.Equal(HttpStatusCode.InternalServerError, _fixture.Post("WebApplicationSearchSite", new WebApplication { Server = "no-such-host.invalid", WebSite = new WebSite { Name = "De" } }).Status);
         }
 
         [Fact]
@@ -86,6 +89,7 @@ namespace IM.Tests
             List<AutocompleteInformation> pools = Suggestions(result);
             Assert.Equal(new[] { "DefaultAppPool", "DemoPool" }, pools.Select(pool => pool.Value));
             Assert.Contains("Stopped", pools[1].Description);
+            Assert.Equal(HttpStatusCode.InternalServerError, _fixture.Post("WebApplicationSearchApplicationPool", new WebApplication { Server = "no-such-host.invalid", ApplicationPool = new ApplicationPool { Name = "de" } }).Status);
         }
 
         [Fact]

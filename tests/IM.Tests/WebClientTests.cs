@@ -23,7 +23,8 @@ namespace IM.Tests
     /// The web client (004) served by fastcgi-mono-server4 behind nginx (README), called over HTTP
     /// at IM_WEBCLIENT_ADDRESS (default http://127.0.0.1:8090/). Its app.im.json names one customer
     /// whose installation is the update service of the fixture, with an IMConfig database that the
-    /// SqlPackage stand-in publishes from TestData/IMConfig.dacpac.
+    /// SqlPackage stand-in publishes from TestData/IMConfig.dacpac, and a second installation whose
+    /// database does not exist.
     /// </summary>
     [Collection("Service")]
     public class WebClientTests
@@ -32,6 +33,7 @@ namespace IM.Tests
 
         private const string CustomerName = "WebClientTests";
         private const string EnvironmentName = "Test";
+        private const string MissingEnvironmentName = "Missing";
         private const string DatabaseName = "IMConfigWebClient";
 
         private static readonly string WebClientFolder = System.Environment.GetEnvironmentVariable("IM_WEBCLIENT_FOLDER") ?? Path.Combine(ServiceFixture.Root, "004_IMUpdateUpdateClient");
@@ -49,7 +51,7 @@ namespace IM.Tests
             var settings = new
             {
                 Version = "2.0",
-                Customers = new[] { new { Name = CustomerName, ShortName = "WCT", Installations = new[] { new { Environment = EnvironmentName, DatabaseInstallation = new { ServiceAddress = fixture.BaseAddress, Database = Database } } } } },
+                Customers = new[] { new { Name = CustomerName, ShortName = "WCT", Installations = new[] { new { Environment = EnvironmentName, DatabaseInstallation = new { ServiceAddress = fixture.BaseAddress, Database = Database } }, new { Environment = MissingEnvironmentName, DatabaseInstallation = new { ServiceAddress = fixture.BaseAddress, Database = new Database { Server = "localhost", Name = DatabaseName + "Missing" } } } } } },
                 ActiveDirectoryUsers = new object[0],
                 ActiveDirectoryGroups = new object[0]
             };
@@ -199,6 +201,11 @@ namespace IM.Tests
 
             Assert.Contains("Saved", saved);
             Assert.Contains("<td>" + value + "</td>", Page("Environment/SystemParameters?" + Query));
+
+            // Where the save fails at the service, here for an installation without its database, the form keeps the value.
+            string failed = PostForm(form, "Environment/SystemParameter", "Environment=" + MissingEnvironmentName, "SystemParameter.Value=" + value);
+            Assert.Contains("Error could not save", failed);
+            Assert.Contains("value=\"" + value + "\"", failed);
         }
 
         [Fact]

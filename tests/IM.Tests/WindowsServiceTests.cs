@@ -213,6 +213,20 @@ namespace IM.Tests
             Assert.Equal(ServiceControllerStatus.Running, Status());
         }
 
+        [Fact]
+        public void ServiceUpdate_WithoutTheUploadedPackage_RollsBackRestartsAndAnswersTheError()
+        {
+            Assert.Equal(HttpStatusCode.OK, Install().Status);
+            var update = Service();
+            update.Version = new Version(2, 5, 0, 0);
+
+            var result = _fixture.Post("ServiceUpdate", update);
+
+            Assert.Equal(HttpStatusCode.InternalServerError, result.Status);
+            Assert.Equal("version 1", File.ReadAllText(Path.Combine(_installPath, "Svc", "Svc.exe")));
+            Assert.Equal(ServiceControllerStatus.Running, Status());
+        }
+
         #endregion
     }
 }

@@ -32,7 +32,7 @@ namespace VALRITO.Models.Update.Base
         /// </summary>
         public AbstractStringBase(SerializationInfo info, StreamingContext context)
         {
-            // Derived sealed classes declare no such constructor themselves.
+            // Derived sealed classes pass their own deserialization constructor on to this one.
             _value = (string)info.GetValue("Value", typeof(string));
         }
     }

@@ -1,6 +1,7 @@
 namespace VALRITO.Models.Update.Base
 {
     using System;
+    using System.Runtime.Serialization;
 
     [Serializable]
     public sealed class Environment : AbstractStringBase
@@ -14,6 +15,13 @@ namespace VALRITO.Models.Update.Base
         {
             _value = environment;
         }
+
+        /// <summary>
+        /// this is required for serialization
+        /// </summary>
+        private Environment(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        { }
 
         /// <summary>
         /// Null stays null so an unset environment is not mistaken for an empty one.

@@ -1,6 +1,7 @@
 namespace VALRITO.Models.Update.Base
 {
     using System;
+    using System.Runtime.Serialization;
 
     [Serializable]
     public sealed class Password : AbstractStringBase
@@ -14,6 +15,13 @@ namespace VALRITO.Models.Update.Base
         {
             _value = password;
         }
+
+        /// <summary>
+        /// this is required for serialization
+        /// </summary>
+        private Password(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        { }
 
         /// <summary>
         /// Null stays null, so Account.IsValid reports a missing password.

@@ -1,6 +1,7 @@
 namespace VALRITO.Models.Update.Base
 {
     using System;
+    using System.Runtime.Serialization;
 
     [Serializable]
     public sealed class ServerInstance : AbstractStringBase
@@ -19,6 +20,13 @@ namespace VALRITO.Models.Update.Base
         {
             _value = serverInstance;
         }
+
+        /// <summary>
+        /// this is required for serialization
+        /// </summary>
+        private ServerInstance(SerializationInfo info, StreamingContext context)
+            : base(info, context)
+        { }
 
         /// <summary>
         /// Null maps to null rather than an empty wrapper, so null checks on properties still work.

@@ -639,18 +639,24 @@ SELECT DirExist FROM @fileTable", connection))
                 process.EnableRaisingEvents = true;
 
                 process.Start();
-                // Output is read only after this pause, and stdout is drained fully before stderr
-                // is read at all.
+                // stderr is read on its own task while stdout is drained, so that a full stderr
+                // pipe cannot block the process; its text follows the output.
+                System.Threading.Tasks.Task<string> error = System.Threading.Tasks.Task.Run(() =>
+                {
+                    string text = "";
+                    while (process.StandardError.EndOfStream == false)
+                    {
+                        text += process.StandardError.ReadLine() + Environment.NewLine;
+                    }
+                    return text;
+                });
                 Thread.Sleep(500);
 
                 while (process.StandardOutput.EndOfStream == false)
                 {
                     output += process.StandardOutput.ReadLine() + Environment.NewLine;
                 }
-                while (process.StandardError.EndOfStream == false)
-                {
-                    output += process.StandardError.ReadLine() + Environment.NewLine;
-                }
+                output += error.Result;
 
                 // Reaching WaitForExit means both streams hit end-of-stream, so the exit code is
                 // appended as the last line of the returned text.

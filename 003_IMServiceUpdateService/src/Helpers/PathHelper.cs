@@ -92,10 +92,10 @@ namespace IM.Service.UpdateService.Helpers
                 // "C:\Data" for "Lo*".
                 do
                 {
-                    // Stops when nothing is left to drop; pathTemplate then keeps its last value.
+                    // Nothing is left to drop, so no ancestor folder exists and there is nothing to suggest.
                     if (dirList.Count == 0)
                     {
-                        break;
+                        return options;
                     }
 
                     searchTemplate = dirList.Last();

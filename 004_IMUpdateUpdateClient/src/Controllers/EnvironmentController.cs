@@ -59,7 +59,7 @@ namespace IMUpdate.UpdateClient.Controllers
             }
             catch (Exception)
             {
-                throw new NotImplementedException();
+                throw;
             }
         }
 
@@ -509,6 +509,9 @@ namespace IMUpdate.UpdateClient.Controllers
 
                 if (response.Exception != null)
                 {
+                    // The parameter stays in the model, so the form keeps the user's input.
+                    model.SystemParameter = SystemParameter;
+
                     model.ApiMessage = new Models.ViewModels.ApiMessage { Title = "Error could not save", Message = response.Exception.ToString() };
                     model.ApiState = Models.ViewModels.ApiState.Error;
 
@@ -516,7 +519,7 @@ namespace IMUpdate.UpdateClient.Controllers
                 }
                 else
                 {
-                    // Only a successful save puts the parameter back in the model.
+                    // A successful save puts the parameter back in the model as well.
                     model.SystemParameter = SystemParameter;
 
                     model.ApiMessage = new Models.ViewModels.ApiMessage { Title = "Saved" };
@@ -569,7 +572,7 @@ namespace IMUpdate.UpdateClient.Controllers
 
                         if (response.Exception != null)
                         {
-                            throw new NotImplementedException("Got error from IM Update Service");
+                            throw new NotImplementedException(string.Format("Got error from IM Update Service '{0}'", response.Exception.Message), response.Exception);
                         }
 
                         ArtifactCollection artifacts = new ArtifactCollection();
