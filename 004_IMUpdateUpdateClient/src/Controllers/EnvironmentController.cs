@@ -507,11 +507,11 @@ namespace IMUpdate.UpdateClient.Controllers
                 ApiResponse response = apiConnectionManager.PostAction("SystemParametersSet", SystemParameter);
                 ApiCollection apiCollection = JsonConvert.DeserializeObject<ApiCollection>(response.Body);
 
+                // Saved or not, the parameter goes back in the model, so the form keeps the user's input.
+                model.SystemParameter = SystemParameter;
+
                 if (response.Exception != null)
                 {
-                    // The parameter stays in the model, so the form keeps the user's input.
-                    model.SystemParameter = SystemParameter;
-
                     model.ApiMessage = new Models.ViewModels.ApiMessage { Title = "Error could not save", Message = response.Exception.ToString() };
                     model.ApiState = Models.ViewModels.ApiState.Error;
 
@@ -519,9 +519,6 @@ namespace IMUpdate.UpdateClient.Controllers
                 }
                 else
                 {
-                    // A successful save puts the parameter back in the model as well.
-                    model.SystemParameter = SystemParameter;
-
                     model.ApiMessage = new Models.ViewModels.ApiMessage { Title = "Saved" };
                     model.ApiState = Models.ViewModels.ApiState.OK;
                 }
