@@ -544,7 +544,7 @@ namespace IM.Service.UpdateService
                 }
                 else
                 {
-                    using (Impersonation.WithAccountv2(serverPath.Account.Name, (string)serverPath.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
+                    using (Impersonation.WithAccountv2(serverPath.Account.Name, serverPath.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         response = GetSqlServerPaths(serverPath);
@@ -816,7 +816,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(database.Account.Name, (string)database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
+                    using (Impersonation.WithAccountv2(database.Account.Name, database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         IsRequirementsFulfilled = DatabaseHelper.IsRequirementsFulfilledBizTalk(database, out missingServer);
@@ -891,7 +891,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(database.Account.Name, (string)database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
+                    using (Impersonation.WithAccountv2(database.Account.Name, database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         DatabaseHelper.SetLinkedServer(database, server);
@@ -952,7 +952,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(database.Account.Name, (string)database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
+                    using (Impersonation.WithAccountv2(database.Account.Name, database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         DatabaseHelper.SetLinkedServerBizTalk(database);
@@ -1018,7 +1018,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(database.Account.Name, (string)database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
+                    using (Impersonation.WithAccountv2(database.Account.Name, database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         version = IMDatabase.GetSqlServerVersion(string.Format("Server={0};Database=master;Trusted_Connection=True;", database.Server));
@@ -1369,14 +1369,14 @@ namespace IM.Service.UpdateService
                     // Remove database
                     if (database.Account == null)
                     {
-                        IMDatabase.Delete(database.Name, (string)database.Server);
+                        IMDatabase.Delete(database.Name, database.Server);
                     }
                     else
                     {
-                        using (Impersonation.WithAccountv2(database.Account.Name, (string)database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
+                        using (Impersonation.WithAccountv2(database.Account.Name, database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
                         {
                             l4nl.LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
-                            IMDatabase.Delete(database.Name, (string)database.Server);
+                            IMDatabase.Delete(database.Name, database.Server);
                         }
                     }
                 }
@@ -1744,7 +1744,7 @@ namespace IM.Service.UpdateService
                 }
                 else
                 {
-                    using (Impersonation.WithAccountv2(serverPath.Account.Name, (string)serverPath.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
+                    using (Impersonation.WithAccountv2(serverPath.Account.Name, serverPath.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         response = GetServerPaths(serverPath);
@@ -2020,7 +2020,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(database.Account.Name, (string)database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
+                    using (Impersonation.WithAccountv2(database.Account.Name, database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         logAgentSources = LogAgentSourcesHelper.GetValues(database.GetConnectionString());
@@ -2105,7 +2105,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(LogAgentSource.Database.Account.Name, (string)LogAgentSource.Database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
+                    using (Impersonation.WithAccountv2(LogAgentSource.Database.Account.Name, LogAgentSource.Database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         logAgentSource = LogAgentSourcesHelper.GetValue(LogAgentSource.Database.GetConnectionString(), LogAgentSource);
@@ -2167,7 +2167,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(LogAgentSource.Database.Account.Name, (string)LogAgentSource.Database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
+                    using (Impersonation.WithAccountv2(LogAgentSource.Database.Account.Name, LogAgentSource.Database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         logAgentSource = LogAgentSourcesHelper.Save(LogAgentSource.Database.GetConnectionString(), LogAgentSource);
@@ -2250,7 +2250,7 @@ namespace IM.Service.UpdateService
                 }
                 else
                 {
-                    using (Impersonation.WithAccountv2((string)application.Account.Name, (string)application.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (Impersonation.WithAccountv2(application.Account.Name, application.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         state = IISHelper.TestConnection(application);
@@ -2341,7 +2341,7 @@ namespace IM.Service.UpdateService
                 }
                 else
                 {
-                    using (Impersonation.WithAccountv2((string)application.Account.Name, (string)application.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (Impersonation.WithAccountv2(application.Account.Name, application.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         response = GetWebSites(application);
@@ -2468,7 +2468,7 @@ namespace IM.Service.UpdateService
                 }
                 else
                 {
-                    using (Impersonation.WithAccountv2((string)application.Account.Name, (string)application.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (Impersonation.WithAccountv2(application.Account.Name, application.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         response = GetVirtualPaths(application);
@@ -2583,7 +2583,7 @@ namespace IM.Service.UpdateService
                 }
                 else
                 {
-                    using (Impersonation.WithAccountv2((string)application.Account.Name, (string)application.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (Impersonation.WithAccountv2(application.Account.Name, application.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         response = GetApplicationPools(application);
@@ -2711,7 +2711,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2((string)application.Account.Name, (string)application.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (Impersonation.WithAccountv2(application.Account.Name, application.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         InternalWebApplicationInstall(application, zipPath, installPath);
@@ -2792,7 +2792,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2((string)application.Account.Name, (string)application.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (Impersonation.WithAccountv2(application.Account.Name, application.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         apiResponse = InternalWebApplicationUpdate(application, zipPath, installPath, backupPath);
@@ -2876,7 +2876,7 @@ namespace IM.Service.UpdateService
                 }
                 else
                 {
-                    using (Impersonation.WithAccountv2((string)application.Account.Name, (string)application.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (Impersonation.WithAccountv2(application.Account.Name, application.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         IISAdministration server = new IISAdministration();
@@ -2973,15 +2973,15 @@ namespace IM.Service.UpdateService
                     }
 
                         server.SetAuthentication(
-                            (string)application.WebSite.Name,
-                            (string)virtualPath,
+                            application.WebSite.Name,
+                            virtualPath,
                             application.WebConfig.Identity.WindowsAuthentication,
                             application.WebConfig.Identity.AnonymousAuthentication,
                             application.WebConfig.Identity.Impersonate,
                             application.WebConfig.Identity.Encrypt,
                             Path.Combine(installPath, application.Folder, application.WebConfig.Filename),
-                            (string)user,
-                            (string)password,
+                            user,
+                            password,
                             application.Server);
                     }
                     else if (application.WebConfig.Identity.Action == VALRITO.Models.Update.AppSettings.SettingsAction.CreateOrUpdateRaw)
@@ -3100,7 +3100,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(database.Account.Name, (string)database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
+                    using (Impersonation.WithAccountv2(database.Account.Name, database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         systemParameters = SystemParametersHelper.GetValues(database.GetConnectionString());
@@ -3185,7 +3185,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(systemParameter.Database.Account.Name, (string)systemParameter.Database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
+                    using (Impersonation.WithAccountv2(systemParameter.Database.Account.Name, systemParameter.Database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         systemParameterValue = SystemParametersHelper.GetValue(systemParameter.Database.GetConnectionString(), systemParameter);
@@ -3256,7 +3256,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(systemParameter.Database.Account.Name, (string)systemParameter.Database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
+                    using (Impersonation.WithAccountv2(systemParameter.Database.Account.Name, systemParameter.Database.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         SystemParametersHelper.Save(systemParameter.Database.GetConnectionString(), systemParameter, systemParameter.Value);
@@ -3341,7 +3341,7 @@ namespace IM.Service.UpdateService
                 }
                 else
                 {
-                    using (Impersonation.WithAccountv2(service.Account.Name, (string)service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (Impersonation.WithAccountv2(service.Account.Name, service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         state = ServiceHelper.ServerConnection(service);
@@ -3433,7 +3433,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(service.Account.Name, (string)service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (Impersonation.WithAccountv2(service.Account.Name, service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         resultMessage = ServiceHelper.Start(service);
@@ -3516,7 +3516,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(service.Account.Name, (string)service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (Impersonation.WithAccountv2(service.Account.Name, service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         resultMessage = ServiceHelper.Stop(service);
@@ -3599,7 +3599,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(service.Account.Name, (string)service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (Impersonation.WithAccountv2(service.Account.Name, service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         status = ServiceHelper.Status(service);
@@ -3682,7 +3682,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(service.Account.Name, (string)service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (Impersonation.WithAccountv2(service.Account.Name, service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         state = ServiceHelper.Exists(service);
@@ -3770,7 +3770,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(service.Account.Name, (string)service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
+                    using (Impersonation.WithAccountv2(service.Account.Name, service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_INTERACTIVE))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         response = IsServicePathAvailable(service);
@@ -3878,7 +3878,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(service.Account.Name, (string)service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (Impersonation.WithAccountv2(service.Account.Name, service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         response = InstallWindowsService(service);
@@ -3956,7 +3956,7 @@ namespace IM.Service.UpdateService
                             string.Format("The Account is not valid error '{0}'", message));
                     }
 
-                    using (Impersonation.WithAccountv2(service.Account.Name, (string)service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
+                    using (Impersonation.WithAccountv2(service.Account.Name, service.Account.Password, Impersonation.LogonTypes.LOGON32_LOGON_NEW_CREDENTIALS))
                     {
                         LogDebug("Running impersonation user: " + WindowsIdentity.GetCurrent().Name);
                         response = UpdateWindowsService(service);
@@ -4027,13 +4027,13 @@ namespace IM.Service.UpdateService
             }
 
             // Install service
-            string serviceAccountName = (string)service.ServiceAccount.Name;
+            string serviceAccountName = service.ServiceAccount.Name;
             if (string.IsNullOrWhiteSpace(service.ServiceAccount.Name.GetDomain()))
             {
                 serviceAccountName = string.Format(@".\{0}", serviceAccountName);
             }
 
-            if (WindowsServiceAdministration.InstallService(service.ServiceName, Path.Combine(path, service.Folder, service.Executable), WindowsServiceAdministration.StartType.SERVICE_AUTO_START, serviceAccountName, (string)service.ServiceAccount.Password, service.Server, out log))
+            if (WindowsServiceAdministration.InstallService(service.ServiceName, Path.Combine(path, service.Folder, service.Executable), WindowsServiceAdministration.StartType.SERVICE_AUTO_START, serviceAccountName, service.ServiceAccount.Password, service.Server, out log))
             {
                 LogDebug(string.Format("Installed windows service\r\n{0}", log));
                 return Response_Ok_WithEtag(CreateCollection_SingleOk(true));
