@@ -8,7 +8,7 @@ namespace IM.Service.UpdateServiceHost
 {
 	public class UpdateServiceHost : SimpleServiceBase
 	{
-		private IM.Service.UpdateService.Core c;
+		private IM.Service.UpdateService.Core core;
 		private IServiceSettings settings;
 		private System.ComponentModel.IContainer components = null;
 
@@ -24,7 +24,7 @@ namespace IM.Service.UpdateServiceHost
 		public override void Init()
 		{
 			// settings goes by ref, so Core may swap in another settings instance for this host.
-			c = new IM.Service.UpdateService.Core(ref settings);
+			core = new IM.Service.UpdateService.Core(ref settings);
 		}
 
 		protected override void OnStart(string[] args)

@@ -1961,8 +1961,8 @@ namespace IM.Service.UpdateService
                 // Connect to agent service API
                 var api = new ApiConnectionManager(artifact) { UseDefaultCredentials = true };
                 VALRITO.Libraries.Api.ApiResponse response = api.GetAction("DiagnosticsDownload");
-                var t = JsonConvert.DeserializeObject<ApiCollection>(response.Body);
-                Transfer transfer = t.ToObject<Transfer>();
+                var apiCollection = JsonConvert.DeserializeObject<ApiCollection>(response.Body);
+                Transfer transfer = apiCollection.ToObject<Transfer>();
 
                 return Response_Ok_WithEtag(CreateCollection_SingleOk(transfer));
             }
@@ -3000,10 +3000,10 @@ namespace IM.Service.UpdateService
         /// <param name="backupPath">Path to backup before update</param>
         public ApiCollection InternalWebApplicationUpdate(WebApplication application, string zipPath, string installPath, string backupPath)
         {
-            string backupFileame = string.Format("backup {0} {1}", DateTime.UtcNow.ToString("yyyy-MM-dd HHmmss"), application.Filename);
+            string backupFilename = string.Format("backup {0} {1}", DateTime.UtcNow.ToString("yyyy-MM-dd HHmmss"), application.Filename);
 
             // backup current
-            FileHelper.PackZip(Path.Combine(installPath, application.Folder), backupFileame, backupPath);
+            FileHelper.PackZip(Path.Combine(installPath, application.Folder), backupFilename, backupPath);
 
             // Get current configuration values
             var config = AppConfigHelper.GetAppConfiguration(installPath, application.Folder, application.WebConfig.Filename);
@@ -3051,7 +3051,7 @@ namespace IM.Service.UpdateService
             // Set online for the application
             FileHelper.SetOnline(Path.Combine(installPath, application.Folder));
 
-            return Response_Ok_WithEtag(CreateCollection_SingleOk(backupFileame));
+            return Response_Ok_WithEtag(CreateCollection_SingleOk(backupFilename));
         }
         #endregion
 
@@ -4102,8 +4102,8 @@ namespace IM.Service.UpdateService
             }
 
             // Make a backup
-            string backupFileame = string.Format("backup {0} {1}", DateTime.UtcNow.ToString("yyyy-MM-dd HHmmss"), service.Filename);
-            FileHelper.PackZip(Path.Combine(path, service.Folder), backupFileame, backupPath);
+            string backupFilename = string.Format("backup {0} {1}", DateTime.UtcNow.ToString("yyyy-MM-dd HHmmss"), service.Filename);
+            FileHelper.PackZip(Path.Combine(path, service.Folder), backupFilename, backupPath);
 
             try
             {
@@ -4143,8 +4143,8 @@ namespace IM.Service.UpdateService
             catch (Exception exception)
             {
                 LogError(exception.Message);
-                LogInformation(string.Format("Start rolback from '{0}'", Path.Combine(backupPath, backupFileame)));
-                FileHelper.UnpackZip(Path.Combine(backupPath, backupFileame), Path.Combine(path, service.Folder));
+                LogInformation(string.Format("Start rolback from '{0}'", Path.Combine(backupPath, backupFilename)));
+                FileHelper.UnpackZip(Path.Combine(backupPath, backupFilename), Path.Combine(path, service.Folder));
                 LogInformation("Done rolback");
 
                 var statusMessage = ServiceHelper.Start(service);
@@ -4158,7 +4158,7 @@ namespace IM.Service.UpdateService
             }
 
             LogDebug(string.Format("Updated windows service\r\n{0}", log));
-            return Response_Ok_WithEtag(CreateCollection_SingleOk(backupFileame));
+            return Response_Ok_WithEtag(CreateCollection_SingleOk(backupFilename));
         }
         /// <summary>
         /// Collect paths

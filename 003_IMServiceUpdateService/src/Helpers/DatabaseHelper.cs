@@ -65,7 +65,7 @@ namespace IM.Service.UpdateService.Helpers
 
             result.Add(imconfigArtifactInformation);
 
-            var logDatabases = GetLogDatbase(database);
+            var logDatabases = GetLogDatabases(database);
 
             foreach (var logTable in logDatabases)
             {
@@ -213,13 +213,13 @@ namespace IM.Service.UpdateService.Helpers
             }
         }
 
-        private static List<LogDatabase> GetLogDatbase(Database database)
+        private static List<LogDatabase> GetLogDatabases(Database database)
         {
             // Rows with a NULL EndDate, still open, come first, then the rest newest-ended first.
             // A NULL EndDate is mapped to DateTime.MaxValue below, so it counts as never ending.
             const string query = "SELECT [Server], [Database], [StartDate], [EndDate] FROM [LogTables] ORDER BY (CASE WHEN [EndDate] IS NULL THEN 0 ELSE 1 END), [EndDate] DESC";
 
-            var ia = new List<LogDatabase>();
+            var logDatabases = new List<LogDatabase>();
 
             using (var connection = new SqlConnection(database.GetConnectionString()))
             {
@@ -231,7 +231,7 @@ namespace IM.Service.UpdateService.Helpers
                     {
                         while (reader.Read())
                         {
-                            ia.Add(new LogDatabase()
+                            logDatabases.Add(new LogDatabase()
                             {
                                 Server = reader.GetString(0),
                                 Database = reader.GetString(1),
@@ -243,7 +243,7 @@ namespace IM.Service.UpdateService.Helpers
                 }
             }
 
-            return ia;
+            return logDatabases;
         }
 
         public static bool TestConnection(Database database)
@@ -704,14 +704,14 @@ SELECT DirExist FROM @fileTable", connection))
         {
             if (database.Account == null)
             {
-                return IsRequirementsFulfilled1(database.Server, out checkForLinkedServer);
+                return QueryRequirementsFulfilled(database.Server, out checkForLinkedServer);
             }
             else
             {
                 using (Impersonation.WithAccountv2(database.Account.Name, database.Account.Password))
                 {
                     l4nl.LogDebug("Running impersonation user: " + System.Security.Principal.WindowsIdentity.GetCurrent().Name, null);
-                    return IsRequirementsFulfilled1(database.Server, out checkForLinkedServer);
+                    return QueryRequirementsFulfilled(database.Server, out checkForLinkedServer);
                 }
             }
         }
@@ -721,7 +721,7 @@ SELECT DirExist FROM @fileTable", connection))
         /// "localhost\instance" for a named instance, compared case-insensitively. The name
         /// searched for is returned through checkForLinkedServer either way.
         /// </summary>
-        private static bool IsRequirementsFulfilled1(ServerInstance server, out string checkForLinkedServer)
+        private static bool QueryRequirementsFulfilled(ServerInstance server, out string checkForLinkedServer)
         {
             if (!string.IsNullOrWhiteSpace(server.GetInstance()))
                 checkForLinkedServer = string.Format(@"localhost\{0}", server.GetInstance());

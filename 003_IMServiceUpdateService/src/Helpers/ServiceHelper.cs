@@ -56,9 +56,9 @@ namespace IM.Service.UpdateService.Helpers
         /// </summary>
         public static bool IsServerLocalhost(string server)
         {
-            IPHostEntry local_host = Dns.GetHostEntry(server);
+            IPHostEntry serverHost = Dns.GetHostEntry(server);
             // Throws when DNS returns no addresses.
-            IPAddress server_ip = local_host.AddressList[0];
+            IPAddress serverIp = serverHost.AddressList[0];
 
             bool isLocalHost = false;
             foreach (NetworkInterface nif in NetworkInterface.GetAllNetworkInterfaces())
@@ -69,7 +69,7 @@ namespace IM.Service.UpdateService.Helpers
                     // to IPv6 addresses is never treated as local.
                     if (ip.Address.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        if (local_host.AddressList.Any(ipa => Equals(ipa, ip.Address)))
+                        if (serverHost.AddressList.Any(ipa => Equals(ipa, ip.Address)))
                         {
                             isLocalHost = true;
                             break;

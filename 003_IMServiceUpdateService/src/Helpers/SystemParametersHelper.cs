@@ -106,15 +106,15 @@ VALUES(@key, @value, @dataType, @description, SYSTEM_USER, SYSUTCDATETIME(),SYST
                         {
                             while (reader.Read())
                             {
-                                SystemParameter r = new SystemParameter();
+                                SystemParameter systemParameter = new SystemParameter();
                                 // Key, DataType and Description are read with GetString, which
                                 // throws on a NULL column; only Value may be NULL.
-                                r.Key = reader.GetString(0);
-                                r.Value = reader.GetNullOrString(1);
-                                r.DataType = reader.GetString(2);
-                                r.Description = reader.GetString(3);
+                                systemParameter.Key = reader.GetString(0);
+                                systemParameter.Value = reader.GetNullOrString(1);
+                                systemParameter.DataType = reader.GetString(2);
+                                systemParameter.Description = reader.GetString(3);
 
-                                result.Add(r);
+                                result.Add(systemParameter);
                             }
                         }
                         reader.Close();

@@ -257,11 +257,11 @@ namespace IMUpdate.UpdateClient.Helpers
 
                 try
                 {
-                    dynamic temp = JArray.Parse(json);
+                    dynamic customers = JArray.Parse(json);
 
                     _settingsModel.Customers = new List<Models.Settings.Customer>();
 
-                    foreach (var item in temp)
+                    foreach (var item in customers)
                     {
                         var cust = new Models.Settings.Customer
                         {
