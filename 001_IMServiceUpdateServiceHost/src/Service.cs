@@ -9,11 +9,10 @@ namespace IM.Service.UpdateServiceHost
 		/// </summary>
 		static void Main()
 		{
-			var proto = new UpdateServiceHost();
 			ServiceBase[] ServicesToRun;
 			ServicesToRun = new ServiceBase[] 
 			{ 
-				proto
+				new UpdateServiceHost()
 			};
 			// Blocks until the service control manager stops the hosted service.
 			ServiceBase.Run(ServicesToRun);

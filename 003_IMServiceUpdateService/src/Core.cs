@@ -83,12 +83,11 @@ namespace IM.Service.UpdateService
 
             // Add content type mapper and behavior on which extension to read request/response
             Log("Set behavior and content type mapper for end points");
-            var newtonsoftJsonBehavior = new NewtonsoftJsonBehavior()
+            IEndpointBehavior behavior = new NewtonsoftJsonBehavior()
             {
                 DefaultOutgoingRequestFormat = WebMessageFormat.Json,
                 DefaultOutgoingResponseFormat = WebMessageFormat.Json
             };
-            IEndpointBehavior behavior = newtonsoftJsonBehavior;
             WebContentTypeMapper contentTypeMapper = new NewtonsoftJsonContentTypeMapper();
             // Endpoints must be changed before Open; once the host is opened its description can
             // no longer be modified.

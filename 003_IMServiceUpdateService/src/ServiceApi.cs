@@ -642,8 +642,7 @@ namespace IM.Service.UpdateService
                 bool exists;
                 if (serverPath.Path.Contains(':'))
                 {
-                    string s = StringHelper.ConvertToNetworkPath(serverPath.Server, Path.GetPathRoot(serverPath.Path));
-                    serverPath.Path = s;
+                    serverPath.Path = StringHelper.ConvertToNetworkPath(serverPath.Server, Path.GetPathRoot(serverPath.Path));
                 }
 
                 // try find path root directory to be sure it's avaiable
@@ -1832,8 +1831,7 @@ namespace IM.Service.UpdateService
                 bool exists;
                 if (serverPath.Path.Contains(':'))
                 {
-                    string s = StringHelper.ConvertToNetworkPath(serverPath.Server, Path.GetPathRoot(serverPath.Path));
-                    serverPath.Path = s;
+                    serverPath.Path = StringHelper.ConvertToNetworkPath(serverPath.Server, Path.GetPathRoot(serverPath.Path));
                 }
 
                 // try find path root directory to be sure it's avaiable
@@ -2652,8 +2650,6 @@ namespace IM.Service.UpdateService
         /// </summary>
         public ApiCollection WebApplicationInstall(WebApplication application)
         {
-            string applicationJson = JsonConvert.SerializeObject(application);
-
             LogDebug("Start WebApplicationInstall");
 
             //Authentication required

@@ -232,7 +232,7 @@ FROM [LogAgentSources] LAS LEFT JOIN [BizTalkLogAgents] BLA ON BLA.[LogAgentSour
                 try
                 {
                     connection.Open();
-                    int value = command.ExecuteNonQuery();
+                    command.ExecuteNonQuery();
                 }
                 catch (SqlException)
                 {
@@ -266,7 +266,7 @@ FROM [LogAgentSources] LAS LEFT JOIN [BizTalkLogAgents] BLA ON BLA.[LogAgentSour
                     // read back.
                     if (logAgentSource.LogAgentSourceId != null)
                     {
-                        int value = command.ExecuteNonQuery();
+                        command.ExecuteNonQuery();
                     }
                     else
                     {
@@ -317,7 +317,7 @@ FROM [LogAgentSources] LAS LEFT JOIN [BizTalkLogAgents] BLA ON BLA.[LogAgentSour
                 try
                 {
                     connection.Open();
-                    int value = command.ExecuteNonQuery();
+                    command.ExecuteNonQuery();
                 }
                 catch (SqlException)
                 {

@@ -159,7 +159,7 @@ VALUES(@key, @value, @dataType, @description, SYSTEM_USER, SYSUTCDATETIME(),SYST
                         connection.Open();
                         // The affected row count is not checked; the MERGE touches exactly one row
                         // per key.
-                        int n = command.ExecuteNonQuery();
+                        command.ExecuteNonQuery();
                     }
                     catch (SqlException e)
                     {

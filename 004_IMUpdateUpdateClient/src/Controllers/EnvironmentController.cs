@@ -110,9 +110,8 @@ namespace IMUpdate.UpdateClient.Controllers
             // For the SPA view we need a correct Json
             JsonSerializerSettings settings = new JsonSerializerSettings();
             settings.StringEscapeHandling = StringEscapeHandling.EscapeHtml;
-            string viersionsJSON = JsonConvert.SerializeObject(viewModel.Versions, settings);
-            string viersionsJSONEncoded = HttpUtility.JavaScriptStringEncode((string)viersionsJSON);
-            viewModel.VersionsJson = viersionsJSONEncoded;
+            string versionsJson = JsonConvert.SerializeObject(viewModel.Versions, settings);
+            viewModel.VersionsJson = HttpUtility.JavaScriptStringEncode(versionsJson);
 
             viewModel.CustomerName = CustomerName;
             viewModel.Environment = Environment;
@@ -546,8 +545,6 @@ namespace IMUpdate.UpdateClient.Controllers
         [ActionName("DiagnosticsDownload")]
         public ActionResult DiagnosticsDownload(string artifactName, string CustomerName, string Environment)
         {
-            VALRITO.Models.Generic.Api.Collection_Json.Collection error = new VALRITO.Models.Generic.Api.Collection_Json.Collection();
-
             try
             {
                 Helpers.AppJsonHelper helper = new Helpers.AppJsonHelper(ConfigurationManager.AppSettings["AppConfigurationFile"]);

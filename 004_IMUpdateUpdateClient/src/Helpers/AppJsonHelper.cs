@@ -206,9 +206,7 @@ namespace IMUpdate.UpdateClient.Helpers
 
             try
             {
-                var prefs = JsonConvert.DeserializeObject<Models.SettingsModel>(json);
-
-                _settingsModel = prefs;
+                _settingsModel = JsonConvert.DeserializeObject<Models.SettingsModel>(json);
 
                 var fixedFile = false;
 

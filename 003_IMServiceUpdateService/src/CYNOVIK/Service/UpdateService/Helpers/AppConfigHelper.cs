@@ -130,9 +130,7 @@ namespace CYNOVIK.Service.UpdateService.Helpers
 
         public static XmlDocument LoadAppConfig(String configPath)
         {
-            XmlDocument doc = null;
-           
-            doc = new XmlDocument();
+            var doc = new XmlDocument();
             doc.Load(configPath);
             
             return doc;
