@@ -99,13 +99,13 @@ namespace IMUpdate.UpdateClient.Controllers
             viewModel.Versions = new List<Models.ViewModels.TypeVersion>();
             // Each package must exist in that folder; a missing file or unreadable version makes
             // ToString throw and the page fails.
-            viewModel.Versions.Add(new Models.ViewModels.TypeVersion { Name = "IMConfig", Version = Helpers.VersionsHelper.GetVersionFromDacPac(System.IO.Path.Combine(path, "IMConfig.dacpac")).ToString() });
-            viewModel.Versions.Add(new Models.ViewModels.TypeVersion { Name = "IMLog", Version = Helpers.VersionsHelper.GetVersionFromDacPac(System.IO.Path.Combine(path, "IMLog.dacpac")).ToString() });
-            viewModel.Versions.Add(new Models.ViewModels.TypeVersion { Name = "LogAPI", Version = Helpers.VersionsHelper.GetVersionFromZip(System.IO.Path.Combine(path, "logapi.zip")).ToString() });
-            viewModel.Versions.Add(new Models.ViewModels.TypeVersion { Name = "LoggingService", Version = Helpers.VersionsHelper.GetVersionFromZip(System.IO.Path.Combine(path, "loggingservice.zip")).ToString() });
-            viewModel.Versions.Add(new Models.ViewModels.TypeVersion { Name = "MonitoringService", Version = Helpers.VersionsHelper.GetVersionFromZip(System.IO.Path.Combine(path, "monitoringservice.zip")).ToString() });
-            viewModel.Versions.Add(new Models.ViewModels.TypeVersion { Name = "WebAPI", Version = Helpers.VersionsHelper.GetVersionFromZip(System.IO.Path.Combine(path, "webapi.zip")).ToString() });
-            viewModel.Versions.Add(new Models.ViewModels.TypeVersion { Name = "WebClient", Version = Helpers.VersionsHelper.GetVersionFromZip(System.IO.Path.Combine(path, "webclient.zip")).ToString() });
+            viewModel.Versions.Add(new Models.ViewModels.TypeVersion { Name = "IMConfig", Version = Helpers.VersionsHelper.GetVersionFromDacPac(System.IO.Path.Combine(path, Models.UpdaterConstants.ConfigurationDacPac)).ToString() });
+            viewModel.Versions.Add(new Models.ViewModels.TypeVersion { Name = "IMLog", Version = Helpers.VersionsHelper.GetVersionFromDacPac(System.IO.Path.Combine(path, Models.UpdaterConstants.LogDacPac)).ToString() });
+            viewModel.Versions.Add(new Models.ViewModels.TypeVersion { Name = "LogAPI", Version = Helpers.VersionsHelper.GetVersionFromZip(System.IO.Path.Combine(path, Models.UpdaterConstants.LogApiZip)).ToString() });
+            viewModel.Versions.Add(new Models.ViewModels.TypeVersion { Name = "LoggingService", Version = Helpers.VersionsHelper.GetVersionFromZip(System.IO.Path.Combine(path, Models.UpdaterConstants.LoggingServiceZip)).ToString() });
+            viewModel.Versions.Add(new Models.ViewModels.TypeVersion { Name = "MonitoringService", Version = Helpers.VersionsHelper.GetVersionFromZip(System.IO.Path.Combine(path, Models.UpdaterConstants.MonitoringServiceZip)).ToString() });
+            viewModel.Versions.Add(new Models.ViewModels.TypeVersion { Name = "WebAPI", Version = Helpers.VersionsHelper.GetVersionFromZip(System.IO.Path.Combine(path, Models.UpdaterConstants.WebApiZip)).ToString() });
+            viewModel.Versions.Add(new Models.ViewModels.TypeVersion { Name = "WebClient", Version = Helpers.VersionsHelper.GetVersionFromZip(System.IO.Path.Combine(path, Models.UpdaterConstants.WebClientZip)).ToString() });
             
             // For the SPA view we need a correct Json
             JsonSerializerSettings settings = new JsonSerializerSettings();
@@ -551,7 +551,7 @@ namespace IMUpdate.UpdateClient.Controllers
 
                 Installation installation = helper.GetInstallation(CustomerName, Environment);
 
-                if (artifactName == "LoggingService" || artifactName == "MonitoringService")
+                if (artifactName == Models.UpdaterConstants.LoggingServiceArtifactName || artifactName == Models.UpdaterConstants.MonitoringServiceArtifactName)
                 {
                     ApiConnectionManager apiConnectionManager = new ApiConnectionManager(installation.DatabaseInstallation.ServiceAddress, "00000000-0000-0000-0000-000000000000");
 
