@@ -382,12 +382,12 @@ SELECT [Name] FROM @fileTable", connection))
                     {
                         while (reader.Read())
                         {
-                            var directory = reader.GetString(0);
-                            var drive = new AutocompleteInformation();
+                            var name = reader.GetString(0);
+                            var directory = new AutocompleteInformation();
 
-                            drive.Value = System.IO.Path.Combine(string.IsNullOrWhiteSpace(database.DefaultPath) ? database.DefaultPathLog : database.DefaultPath, directory);
-                            drive.Description = string.Format(@"");
-                            directories.Add(drive);
+                            directory.Value = System.IO.Path.Combine(string.IsNullOrWhiteSpace(database.DefaultPath) ? database.DefaultPathLog : database.DefaultPath, name);
+                            directory.Description = string.Format(@"");
+                            directories.Add(directory);
                         }
                     }
                 }
