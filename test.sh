@@ -11,8 +11,8 @@ rm -rf /tmp/im-sqlserver-tests "$SC_DATA_FILE"
 mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe --data /tmp/im-sqlserver-tests > /tmp/im-sqlserver-tests.log 2>&1 &
 SQLSERVER_PID=$!
 COPIES="$(mktemp -d /tmp/im-tests.XXXXXX)"
-cp -r 001_IMServiceUpdateServiceHost/bin/Debug/net48 "$COPIES/service"
-cp -r 004_IMUpdateUpdateClient "$COPIES/webclient"
+cp -r IM.Service.UpdateServiceHost/bin/Debug/net48 "$COPIES/service"
+cp -r IMUpdate.UpdateClient "$COPIES/webclient"
 export IM_SERVICE_FOLDER="$COPIES/service" IM_WEBCLIENT_FOLDER="$COPIES/webclient"
 WEBCLIENT="$IM_WEBCLIENT_FOLDER"
 (cd "$WEBCLIENT" && exec fastcgi-mono-server4 /applications=/:"$WEBCLIENT" /socket=tcp:127.0.0.1:9000 > /tmp/im-webclient-fastcgi.log 2>&1) &

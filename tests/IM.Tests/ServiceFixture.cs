@@ -57,7 +57,7 @@ namespace IM.Tests
 
         public ServiceFixture()
         {
-            ServiceFolder = System.Environment.GetEnvironmentVariable("IM_SERVICE_FOLDER") ?? Path.Combine(Root, "001_IMServiceUpdateServiceHost", "bin", "Debug", "net48");
+            ServiceFolder = System.Environment.GetEnvironmentVariable("IM_SERVICE_FOLDER") ?? Path.Combine(Root, "IM.Service.UpdateServiceHost", "bin", "Debug", "net48");
             if (new ApiConnectionManager(BaseAddress, ApiKey).IsAlive())
             {
                 return;

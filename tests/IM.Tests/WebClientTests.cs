@@ -36,7 +36,7 @@ namespace IM.Tests
         private const string MissingEnvironmentName = "Missing";
         private const string DatabaseName = "IMConfigWebClient";
 
-        private static readonly string WebClientFolder = System.Environment.GetEnvironmentVariable("IM_WEBCLIENT_FOLDER") ?? Path.Combine(ServiceFixture.Root, "004_IMUpdateUpdateClient");
+        private static readonly string WebClientFolder = System.Environment.GetEnvironmentVariable("IM_WEBCLIENT_FOLDER") ?? Path.Combine(ServiceFixture.Root, "IMUpdate.UpdateClient");
         private static readonly string WebClientAddress = System.Environment.GetEnvironmentVariable("IM_WEBCLIENT_ADDRESS") ?? "http://127.0.0.1:8090/";
         private static readonly Lazy<int> PublishedDatabase = new Lazy<int>(PublishDatabase);
 
